@@ -42,7 +42,8 @@ sealed class App : IDisposable
         for (int i = 0; i < 300 && Url == null; i++)
         {
             Thread.Sleep(100);
-            if (File.Exists(urlFile) && File.ReadAllText(urlFile).Length > 0) Url = File.ReadAllText(urlFile);
+            string written = File.Exists(urlFile) ? File.ReadAllText(urlFile) : "";
+            if (written.Length > 0) Url = written;
         }
         Assert.NotNull(Url);
         return this;

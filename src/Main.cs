@@ -89,7 +89,7 @@ namespace VMM
             string have = "";
             // The serial file holds "BUILD SHA". Its build is used only when the SHA matches this
             // exe's bytes and the build is higher than the one read from the exe.
-            try { have = VL.U.Sha(File.ReadAllBytes(exe)); Build = Math.Max(1, VL.LauncherInfo.BuildOf(exe)); var ser = File.Exists(SerialFile()) ? File.ReadAllText(SerialFile()).Trim().Split(' ') : new string[0]; int b; if (ser.Length == 2 && ser[1] == have && int.TryParse(ser[0], out b) && b > Build) Build = b; } catch { }
+            try { have = VL.Util.Sha(File.ReadAllBytes(exe)); Build = Math.Max(1, VL.LauncherInfo.BuildOf(exe)); var ser = File.Exists(SerialFile()) ? File.ReadAllText(SerialFile()).Trim().Split(' ') : new string[0]; int b; if (ser.Length == 2 && ser[1] == have && int.TryParse(ser[0], out b) && b > Build) Build = b; } catch { }
             // Without a hash of this exe there is nothing to compare, so no update is tried.
             if (Array.IndexOf(args, "-noupdate") >= 0 || have.Length == 0) return false;
             var cfg = BuiltIn(); string servers, key;
@@ -116,7 +116,7 @@ namespace VMM
                     if (li.Sha == have) { Build = li.Build; try { File.WriteAllText(SerialFile(), li.Build + " " + li.Sha); } catch { } return false; }
                     if (li.Build <= Build || hasPub) return false; // older copies are never downloaded; the Publisher runs its own copy
                     byte[] exeBytes;
-                    if (VL.Net.Send("GET", s + "/mapmaker/exe", null, null, null, out exeBytes, 120000) != 200 || exeBytes.Length != li.Size || VL.U.Sha(exeBytes) != li.Sha) return false;
+                    if (VL.Net.Send("GET", s + "/mapmaker/exe", null, null, null, out exeBytes, 120000) != 200 || exeBytes.Length != li.Size || VL.Util.Sha(exeBytes) != li.Sha) return false;
                     // The download is already checked against the size and hash from the signed
                     // info, so nothing here runs on a bad copy.
                     File.WriteAllBytes(neu, exeBytes);

@@ -11,7 +11,7 @@ using System.Text;
 
 namespace VL
 {
-    static class U
+    static class Util
     {
         // Lowercase hex SHA-256 of the bytes.
         public static string Sha(byte[] data)
